@@ -148,9 +148,14 @@ namespace BLL.Workers
 
                             if (tmpType.GetInterface(typeof(IWorker).FullName) != null && !tmpType.IsAbstract)
                             {
-                                // Each worker type is instantiated once here. That single instance
-                                // is what every job of its component type receives later.
+                                // Each worker type is instantiated once here, with its handlers. That
+                                // single instance is what every job of its component type receives later.
                                 IWorker tmpWorker = (IWorker)Activator.CreateInstance(tmpType);
+                                tmpWorker.WorkerCancelledEvent += new WorkerCancelled(workerInstance_WorkerCancelledEvent);
+                                tmpWorker.WorkerErredEvent += new WorkerHasError(workerInstance_WorkerErredEvent);
+                                tmpWorker.WorkerFinishedEvent += new WorkerFinished(workerInstance_WorkerFinishedEvent);
+                                tmpWorker.WorkerStartedEvent += new WorkerStarted(workerInstance_WorkerStartedEvent);
+                                tmpWorker.WorkerStatusChangedEvent += new WorkerStatusChanged(workerInstance_WorkerStatusChangedEvent);
                                 _Workers.Add(tmpWorker.ComponentType.Name, tmpWorker);
                             }
                         }

@@ -120,15 +120,6 @@ namespace BLL.Workers
             // name. The exception is logged by DispatchJobs.
             IWorker tmpWorker = _Workers[tmpComponent.GetType().Name];
 
-            // The same worker instance is reused across jobs, so each dispatch attaches another
-            // copy of these handlers. After n dispatches, one event from that worker runs each
-            // handler n times.
-            tmpWorker.WorkerCancelledEvent += new WorkerCancelled(workerInstance_WorkerCancelledEvent);
-            tmpWorker.WorkerErredEvent += new WorkerHasError(workerInstance_WorkerErredEvent);
-            tmpWorker.WorkerFinishedEvent += new WorkerFinished(workerInstance_WorkerFinishedEvent);
-            tmpWorker.WorkerStartedEvent += new WorkerStarted(workerInstance_WorkerStartedEvent);
-            tmpWorker.WorkerStatusChangedEvent += new WorkerStatusChanged(workerInstance_WorkerStatusChangedEvent);
-
             InstructionBase tmpInstruction = ComputeInstructionForJob(job);
 
             Run tmpRun = WorkflowManager.GetRunByJob(job.JobID);
