@@ -1,0 +1,120 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+
+using BLL.Workers;
+using BLL.Workflows;
+using DO.Workflows;
+using Xunit;
+
+namespace WorkflowEngine.Tests
+{
+    public class ServiceTests
+    {
+        [Fact]
+        public void WorkflowServiceRecordsARunWithItsJobsWhenTheTriggerIsDueAndResetsTheTrigger()
+        {
+            TestStore.WriteWorkflow(TestStore.Citations);
+            WorkflowService service = new WorkflowService();
+            service.Start();
+            try
+            {
+                TestStore.WaitFor(() => TestStore.Jobs().Count > 0, 20);
+                // A few more ticks, in which a trigger with a zero Span must not fire again.
+                Thread.Sleep(3000);
+            }
+            finally
+            {
+                TestStore.Stop(service.Stop);
+            }
+
+            List<Job> jobs = TestStore.Jobs();
+            Assert.Equal(2, jobs.Count);
+            Job parse = jobs.Single(j => j.ComponentID == TestStore.Parser);
+            Job cluster = jobs.Single(j => j.ComponentID == TestStore.Clusterer);
+            Assert.True(parse.IsFirstJob && !parse.IsLastJob);
+            Assert.True(cluster.IsLastJob && !cluster.IsFirstJob);
+            Assert.Empty(parse.Dependencies);
+            Assert.Equal(new[] { parse.JobID }, cluster.Dependencies);
+            Assert.Equal(TestStore.Workflow, WorkflowManager.GetRunByJob(cluster.JobID).WorkflowID);
+            Assert.Equal(parse.RunID, cluster.RunID);
+
+            WorkflowTriggerInstructionBase trigger = (WorkflowTriggerInstructionBase)WorkflowManager.GetWorkflow(TestStore.Workflow).Components[TestStore.Trigger].Instruction;
+            Assert.True(trigger.LastRunTime > DateTime.Now.AddMinutes(-1));
+            Assert.Equal(trigger.LastRunTime, trigger.NextRunTime);
+        }
+
+        [Fact]
+        public void DispatcherRunsTheJobsInOrderAndPipesTheParsersOutputIntoClustering()
+        {
+            string work = TestStore.WriteWorkflow(TestStore.Citations, outputThroughVariable: true);
+            WorkflowService service = new WorkflowService();
+            JobDispatcherService dispatcher = new JobDispatcherService();
+            service.Start();
+            dispatcher.Start();
+            try
+            {
+                TestStore.WaitFor(() => TestStore.Jobs().Any(j => j.IsLastJob && j.FinishTime.HasValue), 120);
+            }
+            finally
+            {
+                TestStore.Stop(service.Stop);
+                TestStore.Stop(dispatcher.Stop);
+            }
+
+            List<Job> jobs = TestStore.Jobs();
+            Job parse = jobs.Single(j => j.ComponentID == TestStore.Parser);
+            Job cluster = jobs.Single(j => j.ComponentID == TestStore.Clusterer);
+            Assert.True(parse.StartTime <= parse.FinishTime && parse.FinishTime <= cluster.StartTime && cluster.StartTime <= cluster.FinishTime);
+            // The line that is no citation marks the parser's job erred, but does not stop the run.
+            Assert.True(parse.HasError);
+            Run run = WorkflowManager.GetRunByJob(cluster.JobID);
+            Assert.Equal(parse.StartTime, run.StartTime);
+            Assert.True(run.FinishTime >= cluster.FinishTime);
+            Assert.Equal(TestStore.Clusters, File.ReadAllLines(Path.Combine(work, "clusters.tsv")));
+        }
+
+        [Fact]
+        public void FatalErrorMarksTheJobErredCancelsTheRestOfTheRunAndMailsTheNotifyAddress()
+        {
+            TestStore.WriteWorkflow(null);
+            using (SmtpServer server = new SmtpServer())
+            {
+                WorkflowService service = new WorkflowService();
+                JobDispatcherService dispatcher = new JobDispatcherService();
+                service.Start();
+                dispatcher.Start();
+                string mail;
+                try
+                {
+                    mail = server.WaitForMail();
+                }
+                finally
+                {
+                    TestStore.Stop(service.Stop);
+                    TestStore.Stop(dispatcher.Stop);
+                }
+
+                Assert.Contains("X-RcptTo: ops@localhost", mail);
+                Assert.Contains("Subject: Error in workflow [Citations]", mail);
+                List<Job> jobs = TestStore.Jobs();
+                Job parse = jobs.Single(j => j.ComponentID == TestStore.Parser);
+                Assert.True(parse.HasError);
+                Assert.Null(parse.FinishTime);
+                Assert.True(jobs.Single(j => j.ComponentID == TestStore.Clusterer).Cancelled);
+            }
+        }
+
+        [Fact]
+        public void ManualRunRunsTheComponentsInDependencyOrderWithTheMappedValues()
+        {
+            string work = TestStore.WriteWorkflow(TestStore.Citations);
+
+            WorkflowManualTester.RunWorkflow(TestStore.Workflow);
+
+            Assert.Equal(TestStore.Clusters, File.ReadAllLines(Path.Combine(work, "clusters.tsv")));
+        }
+    }
+}
