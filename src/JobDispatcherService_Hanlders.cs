@@ -280,10 +280,7 @@ namespace BLL.Workers
                         {
                             _Jobs.Remove(tmpRemainingJob);
                             _JobWorkMaps.Remove(tmpRemainingJob);
-                            // Removing from a Dictionary while enumerating its Keys throws
-                            // InvalidOperationException once a match is removed. That exception is
-                            // caught by the outer handler.
-                            foreach (Guid tmpGuid in _ComponentJobMaps.Keys)
+                            foreach (Guid tmpGuid in new List<Guid>(_ComponentJobMaps.Keys))
                             {
                                 Guid tmpGuid2 = _ComponentJobMaps[tmpGuid];
                                 if (tmpGuid2 == tmpRemainingJob)
@@ -346,7 +343,7 @@ namespace BLL.Workers
                         {
                             _Jobs.Remove(tmpRemainingJob);
                             _JobWorkMaps.Remove(tmpRemainingJob);
-                            foreach (Guid tmpGuid in _ComponentJobMaps.Keys)
+                            foreach (Guid tmpGuid in new List<Guid>(_ComponentJobMaps.Keys))
                             {
                                 Guid tmpGuid2 = _ComponentJobMaps[tmpGuid];
                                 if (tmpGuid2 == tmpRemainingJob)
@@ -379,7 +376,7 @@ namespace BLL.Workers
         {
             _Jobs.Remove(ticketID);
             _JobWorkMaps.Remove(ticketID);
-            foreach (Guid tmpGuid in _ComponentJobMaps.Keys)
+            foreach (Guid tmpGuid in new List<Guid>(_ComponentJobMaps.Keys))
             {
                 Guid tmpGuid2 = _ComponentJobMaps[tmpGuid];
                 if (tmpGuid2 == ticketID)
