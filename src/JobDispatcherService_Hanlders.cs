@@ -78,6 +78,9 @@ namespace BLL.Workers
                         if (!tmpJob.StartTime.HasValue)
                         { 
                             LogInfo("Trying to dispatch next queued jobs...");
+                            // Taken off the queue first, so a job that fails to start does not
+                            // stand before the others on every tick; a started one is put back.
+                            _Jobs.Remove(tmpJob.JobID);
                             IWorker tmpWorker = CreateWorkerAndSetInstruction(tmpJob);
                             if (tmpWorker != null)
                             {

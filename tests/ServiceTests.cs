@@ -50,10 +50,14 @@ namespace WorkflowEngine.Tests
         public void DispatcherRunsTheJobsInOrderAndPipesTheParsersOutputIntoClustering()
         {
             string work = TestStore.WriteWorkflow(TestStore.Citations, outputThroughVariable: true);
+            // First in the queue, a job that cannot start: its run is not in the store.
+            Job orphan = TestStore.NewJob(Guid.NewGuid(), TestStore.Parser);
+            WorkflowManager.AddJob(orphan);
             WorkflowService service = new WorkflowService();
             JobDispatcherService dispatcher = new JobDispatcherService();
-            service.Start();
             dispatcher.Start();
+            TestStore.WaitFor(() => WorkflowManager.GetJob(orphan.JobID).ReceiveTime.HasValue, 20);
+            service.Start();
             try
             {
                 TestStore.WaitFor(() => TestStore.Jobs().Any(j => j.IsLastJob && j.FinishTime.HasValue), 120);
@@ -64,7 +68,7 @@ namespace WorkflowEngine.Tests
                 TestStore.Stop(dispatcher.Stop);
             }
 
-            List<Job> jobs = TestStore.Jobs();
+            List<Job> jobs = TestStore.Jobs().Where(j => j.JobID != orphan.JobID).ToList();
             Job parse = jobs.Single(j => j.ComponentID == TestStore.Parser);
             Job cluster = jobs.Single(j => j.ComponentID == TestStore.Clusterer);
             Assert.True(parse.StartTime <= parse.FinishTime && parse.FinishTime <= cluster.StartTime && cluster.StartTime <= cluster.FinishTime);
