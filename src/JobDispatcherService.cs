@@ -181,16 +181,20 @@ namespace BLL.Workers
             // Held while the job cache and counter are reset, so a timer callback cannot dispatch
             // from half-reset state.
             _SyncObj.WaitOne();
+            try
+            {
+                _OngoingWorkerCount = 0;
+                _Jobs.Clear();
 
-            _OngoingWorkerCount = 0;
-            _Jobs.Clear();
+                StartRetrieval();
+                StartDispatcher();
 
-            StartRetrieval();
-            StartDispatcher();
-
-            _IsActive = true;
-
-            _SyncObj.ReleaseMutex();
+                _IsActive = true;
+            }
+            finally
+            {
+                _SyncObj.ReleaseMutex();
+            }
         }
 
         private void StartRetrieval()
@@ -240,18 +244,22 @@ namespace BLL.Workers
         public void Stop()
         {
             _SyncObj.WaitOne();
+            try
+            {
+                // Clears the running-worker count and cached jobs, though workers already started
+                // keep running and will still raise their events.
+                _OngoingWorkerCount = 0;
+                _Jobs.Clear();
 
-            // Clears the running-worker count and cached jobs, though workers already started keep
-            // running and will still raise their events.
-            _OngoingWorkerCount = 0;
-            _Jobs.Clear();
+                StopRetrieval();
+                StopDispatcher();
 
-            StopRetrieval();
-            StopDispatcher();
-
-            _IsActive = false;
-
-            _SyncObj.ReleaseMutex();
+                _IsActive = false;
+            }
+            finally
+            {
+                _SyncObj.ReleaseMutex();
+            }
         }
 
         /// <summary>

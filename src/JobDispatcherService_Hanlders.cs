@@ -11,8 +11,8 @@ namespace BLL.Workers
 
         /// <summary>
         /// Runs on a thread-pool thread each time the retrieval interval elapses. The timer is
-        /// stopped for the duration and recreated at the end, so a slow checkout never overlaps
-        /// itself.
+        /// stopped for the duration and recreated at the end, unless Stop came meanwhile, so a slow
+        /// checkout never overlaps itself.
         /// </summary>
         private void RetrieveJobs(object sender, System.Timers.ElapsedEventArgs e)
         {
@@ -49,14 +49,14 @@ namespace BLL.Workers
             {
                 _SyncObj.ReleaseMutex();
             }
-            StartRetrieval();
+            if (_IsActive) StartRetrieval();
 
             _SyncObj.ReleaseMutex();
         }
 
         /// <summary>
         /// Timer handler that starts at most one pending job per tick. The timer is stopped while
-        /// it runs and recreated afterward.
+        /// it runs and recreated afterward, unless Stop came meanwhile.
         /// </summary>
         private void DispatchJobs(object sender, System.Timers.ElapsedEventArgs e)
         {
@@ -111,7 +111,7 @@ namespace BLL.Workers
             {
                 _SyncObj.ReleaseMutex();
             }
-            StartDispatcher();
+            if (_IsActive) StartDispatcher();
 
             _SyncObj.ReleaseMutex();
         }

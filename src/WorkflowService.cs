@@ -88,9 +88,13 @@ namespace BLL.Workers {
         /// Throws if Start was never called, because the timer fields are still null.
         /// </summary>
         public void Stop() {
-            StopRetrieval();
-            StopDispatcher();
-            _IsActive = false;
+            // Under the lock that a tick holds until it has restarted its timer, so that every
+            // tick either sees the service stopped or is stopped by this.
+            lock (_AllWorkflowDesigns) {
+                StopRetrieval();
+                StopDispatcher();
+                _IsActive = false;
+            }
         }
 
         public bool IsActive {
@@ -176,15 +180,16 @@ namespace BLL.Workers {
                         }
                     }
                 }
+                // An exception from GetAllWorkflows propagates out of the lock and skips this, so
+                // retrieval stops for good.
+                if (_IsActive) StartRetrieval();
             }
-            // An exception from GetAllWorkflows propagates out of the lock and skips this, so
-            // retrieval stops for good.
-            StartRetrieval();
         }
 
         private void DispatchWorkflows(object sender, ElapsedEventArgs e) {
-            // The dispatcher is restarted in the finally block, so the next tick always follows
-            // the end of this pass by one full interval, even after an error.
+            // The dispatcher is restarted in the finally block, unless Stop came meanwhile, so the
+            // next tick always follows the end of this pass by one full interval, even after an
+            // error.
             StopDispatcher();
             lock (_AllWorkflowDesigns) {
 
@@ -246,7 +251,7 @@ namespace BLL.Workers {
                     
                 }
                 finally {
-                    StartDispatcher();
+                    if (_IsActive) StartDispatcher();
                 }
             }
         }

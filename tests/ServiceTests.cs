@@ -27,7 +27,7 @@ namespace WorkflowEngine.Tests
             }
             finally
             {
-                TestStore.Stop(service.Stop);
+                service.Stop();
             }
 
             List<Job> jobs = TestStore.Jobs();
@@ -64,8 +64,8 @@ namespace WorkflowEngine.Tests
             }
             finally
             {
-                TestStore.Stop(service.Stop);
-                TestStore.Stop(dispatcher.Stop);
+                service.Stop();
+                dispatcher.Stop();
             }
 
             List<Job> jobs = TestStore.Jobs().Where(j => j.JobID != orphan.JobID).ToList();
@@ -78,6 +78,38 @@ namespace WorkflowEngine.Tests
             Assert.Equal(parse.StartTime, run.StartTime);
             Assert.True(run.FinishTime >= cluster.FinishTime);
             Assert.Equal(TestStore.Clusters, File.ReadAllLines(Path.Combine(work, "clusters.tsv")));
+        }
+
+        [Fact]
+        public void DispatcherReleasesTheQueueLockWhenStopFailsAndStopsTheTicksThatWaitedForIt()
+        {
+            TestStore.WriteWorkflow(TestStore.Citations);
+            JobDispatcherService dispatcher = new JobDispatcherService();
+            using (Mutex queue = new Mutex(false, "JobQueue"))
+            {
+                Assert.Throws<NullReferenceException>(() => dispatcher.Stop());
+                bool free = false;
+                Thread other = new Thread(() => { free = queue.WaitOne(1000); if (free) queue.ReleaseMutex(); });
+                other.Start();
+                other.Join();
+                Assert.True(free);
+
+                dispatcher.Start();
+                // The ticks that come meanwhile wait for the lock; Stop takes it, as this thread holds it.
+                queue.WaitOne();
+                Thread.Sleep(1500);
+                dispatcher.Stop();
+                queue.ReleaseMutex();
+                Thread.Sleep(1000);
+                Job job = TestStore.NewJob(Guid.NewGuid(), TestStore.Parser);
+                WorkflowManager.AddJob(job);
+                Thread.Sleep(2000);
+                Assert.False(WorkflowManager.GetJob(job.JobID).ReceiveTime.HasValue);
+
+                dispatcher.Start();
+                TestStore.WaitFor(() => WorkflowManager.GetJob(job.JobID).ReceiveTime.HasValue, 10);
+                dispatcher.Stop();
+            }
         }
 
         [Fact]
@@ -97,8 +129,8 @@ namespace WorkflowEngine.Tests
                 }
                 finally
                 {
-                    TestStore.Stop(service.Stop);
-                    TestStore.Stop(dispatcher.Stop);
+                    service.Stop();
+                    dispatcher.Stop();
                 }
 
                 Assert.Contains("X-RcptTo: ops@localhost", mail);

@@ -95,17 +95,6 @@ namespace WorkflowEngine.Tests
                 Thread.Sleep(200);
             }
         }
-
-        /// <summary>
-        /// Stops a service twice, a second apart: a timer tick that was under way when Stop came
-        /// starts its timer again when it ends.
-        /// </summary>
-        public static void Stop(Action stop)
-        {
-            stop();
-            Thread.Sleep(1000);
-            stop();
-        }
     }
 
     /// <summary>An SMTP server on this machine, Debian's aiosmtpd, on the tests' port; each message lands as a file.</summary>
