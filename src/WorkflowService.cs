@@ -150,39 +150,44 @@ namespace BLL.Workers {
             // The same lock is taken by DispatchWorkflows, so loading and dispatching never touch
             // the dictionary at the same time.
             lock (_AllWorkflowDesigns) {
+                try {
 
-                List<WorkflowDesign> allWorkflows;
-                allWorkflows = WorkflowManager.GetAllWorkflows();
+                    List<WorkflowDesign> allWorkflows;
+                    allWorkflows = WorkflowManager.GetAllWorkflows();
 
-                if (_AllWorkflowDesigns == null)
-                    _AllWorkflowDesigns = new Dictionary<Guid, WorkflowDesign>();
+                    if (_AllWorkflowDesigns == null)
+                        _AllWorkflowDesigns = new Dictionary<Guid, WorkflowDesign>();
 
-                // Designs are only ever added here, never removed or refreshed, so a design
-                // already cached keeps its first loaded copy.
-                if (allWorkflows != null && allWorkflows.Count > 0) {
-                    foreach (WorkflowDesign wfDesign in allWorkflows) {
-                        try {
-                            WorkflowTrigger trigger = WorkflowManager.GetWorkflowTriggerByWorkflow(wfDesign);
+                    // Designs are added or refreshed here, never removed, so a cached design is
+                    // the copy last loaded.
+                    if (allWorkflows != null && allWorkflows.Count > 0) {
+                        foreach (WorkflowDesign wfDesign in allWorkflows) {
+                            try {
+                                WorkflowTrigger trigger = WorkflowManager.GetWorkflowTriggerByWorkflow(wfDesign);
 
-                            if (trigger != null && trigger.CanRun()) {
+                                if (trigger != null && trigger.CanRun()) {
 
-                                // Only designs whose trigger could run at load time are cached; a
-                                // design whose trigger later becomes runnable is picked up on a
-                                // later retrieval.
-                                if (!_AllWorkflowDesigns.ContainsKey(wfDesign.WorkflowID))
-                                    _AllWorkflowDesigns.Add(wfDesign.WorkflowID, wfDesign);
+                                    // Only designs whose trigger could run at load time are cached
+                                    // or refreshed; a design whose trigger later becomes runnable is
+                                    // picked up on a later retrieval.
+                                    _AllWorkflowDesigns[wfDesign.WorkflowID] = wfDesign;
+                                }
                             }
-                        }
-                        catch (Exception ex) {
-                            // A failure for one design is logged and the loop continues with the
-                            // rest.
-                            LogErrorMessage(ex.Message);
+                            catch (Exception ex) {
+                                // A failure for one design is logged and the loop continues with the
+                                // rest.
+                                LogErrorMessage(ex.Message);
+                            }
                         }
                     }
                 }
-                // An exception from GetAllWorkflows propagates out of the lock and skips this, so
-                // retrieval stops for good.
-                if (_IsActive) StartRetrieval();
+                catch (Exception ex) {
+                    LogErrorMessage("Error while loading workflows: " + ex.ToString());
+                    LogErrorMessage(ex.StackTrace);
+                }
+                finally {
+                    if (_IsActive) StartRetrieval();
+                }
             }
         }
 
@@ -274,8 +279,7 @@ namespace BLL.Workers {
             Dictionary<Job, InstructionBase> instructions = new Dictionary<Job, InstructionBase>();
             Dictionary<Job, ResultBase> outputs = new Dictionary<Job, ResultBase>();
 
-            // Disabled components get no job; connectors that start from them would fail the jobs
-            // lookup below.
+            // Disabled components get no job; connectors that start from them are passed over below.
             List<Guid> NotActivatedComponents = new List<Guid>();
             foreach (WorkflowComponentBase component in wfDesign.Components.Values) {
 
@@ -333,8 +337,9 @@ namespace BLL.Workers {
                 if (wfDesign.SuccessConnectors != null && wfDesign.SuccessConnectors.Count > 0) {
                     foreach (Guid srcComponentID in wfDesign.SuccessConnectors.Keys) {
                         
-                        // Edges leaving the trigger are not dependencies; the trigger has no job.
-                        if (srcComponentID == trigger.ComponentID) continue;
+                        // Edges leaving the trigger or a disabled component are not dependencies;
+                        // neither has a job.
+                        if (srcComponentID == trigger.ComponentID || NotActivatedComponents.Contains(srcComponentID)) continue;
                         if (wfDesign.SuccessConnectors[srcComponentID].Contains(componentid)) {
 
                             // A component reachable through both success and failure connectors
@@ -349,7 +354,7 @@ namespace BLL.Workers {
                 if (wfDesign.FailureConnectors != null && wfDesign.FailureConnectors.Count > 0) {
                     foreach (Guid srcComponentID in wfDesign.FailureConnectors.Keys) {
                         
-                        if (srcComponentID == trigger.ComponentID) continue;
+                        if (srcComponentID == trigger.ComponentID || NotActivatedComponents.Contains(srcComponentID)) continue;
                         if (wfDesign.FailureConnectors[srcComponentID].Contains(componentid)) {
 
                             if (!dependencies.Contains(jobs[srcComponentID].JobID))

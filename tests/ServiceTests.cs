@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Xml.Linq;
 
 using BLL.Workers;
 using BLL.Workflows;
@@ -41,9 +42,47 @@ namespace WorkflowEngine.Tests
             Assert.Equal(TestStore.Workflow, WorkflowManager.GetRunByJob(cluster.JobID).WorkflowID);
             Assert.Equal(parse.RunID, cluster.RunID);
 
-            WorkflowTriggerInstructionBase trigger = (WorkflowTriggerInstructionBase)WorkflowManager.GetWorkflow(TestStore.Workflow).Components[TestStore.Trigger].Instruction;
+            WorkflowTriggerInstructionBase trigger = TestStore.TriggerInstruction();
             Assert.True(trigger.LastRunTime > DateTime.Now.AddMinutes(-1));
             Assert.Equal(trigger.LastRunTime, trigger.NextRunTime);
+        }
+
+        [Fact]
+        public void WorkflowServiceOutlastsAnUnreadableDesignPassesOverDisabledComponentsAndFollowsEdits()
+        {
+            TestStore.WriteWorkflow(TestStore.Citations);
+            XElement design = XElement.Load(TestStore.DesignFile);
+            File.WriteAllText(TestStore.DesignFile, "<Workflow");
+            WorkflowService service = new WorkflowService();
+            service.Start();
+            try
+            {
+                // Retrievals fail on the half-written file until the whole design stands there, its
+                // parser disabled but still connected to clustering.
+                Thread.Sleep(1500);
+                Component(design, TestStore.Parser).SetAttributeValue("Enabled", false);
+                design.Save(TestStore.DesignFile);
+                TestStore.WaitFor(() => TestStore.TriggerInstruction().LastRunTime > DateTime.MinValue, 20);
+                Job cluster = Assert.Single(TestStore.Jobs());
+                Assert.True(cluster.IsFirstJob);
+                Assert.Empty(cluster.Dependencies);
+
+                // The parser enabled again and the workflow due in two seconds: the run follows the edit.
+                design = XElement.Load(TestStore.DesignFile);
+                Component(design, TestStore.Parser).SetAttributeValue("Enabled", true);
+                Component(design, TestStore.Trigger).Elements().Single().SetElementValue("NextRunTime", DateTime.Now.AddSeconds(2));
+                design.Save(TestStore.DesignFile);
+                TestStore.WaitFor(() => TestStore.Jobs().Count == 3, 20);
+            }
+            finally
+            {
+                service.Stop();
+            }
+        }
+
+        private static XElement Component(XElement design, Guid id)
+        {
+            return design.Elements("Component").Single(c => (Guid)c.Attribute("ID") == id);
         }
 
         [Fact]

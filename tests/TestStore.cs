@@ -19,6 +19,7 @@ namespace WorkflowEngine.Tests
     internal static class TestStore
     {
         public static readonly string Folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "store");
+        public static readonly string DesignFile = Path.Combine(Folder, "workflows", "citations.xml");
         public static readonly Guid Workflow = Guid.NewGuid(), Trigger = Guid.NewGuid(), Parser = Guid.NewGuid(), Clusterer = Guid.NewGuid();
 
         public static readonly string[] Citations = {
@@ -36,6 +37,7 @@ namespace WorkflowEngine.Tests
         public static string WriteWorkflow(string[] citations, bool outputThroughVariable = false)
         {
             if (Directory.Exists(Folder)) Directory.Delete(Folder, true);
+            Directory.CreateDirectory(Path.GetDirectoryName(DesignFile));
             string work = NewFolder();
             string input = Path.Combine(work, "citations.txt");
             if (citations != null) File.WriteAllLines(input, citations);
@@ -53,7 +55,7 @@ namespace WorkflowEngine.Tests
                 new XElement("SuccessConnector", new XAttribute("From", Parser), new XAttribute("To", Clusterer)),
                 new XElement("DataPipe", new XAttribute("From", Parser), new XAttribute("To", Clusterer),
                     new XAttribute("SourceProperty", "OutputFile"), new XAttribute("TargetProperty", "InputFile"))
-            ).Save(Path.Combine(Directory.CreateDirectory(Path.Combine(Folder, "workflows")).FullName, "citations.xml"));
+            ).Save(DesignFile);
             return work;
         }
 
@@ -72,6 +74,12 @@ namespace WorkflowEngine.Tests
         public static string NewFolder()
         {
             return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "workflow-test-" + Guid.NewGuid())).FullName;
+        }
+
+        /// <summary>The trigger's instruction as the store holds it now.</summary>
+        public static WorkflowTriggerInstructionBase TriggerInstruction()
+        {
+            return (WorkflowTriggerInstructionBase)WorkflowManager.GetWorkflow(Workflow).Components[Trigger].Instruction;
         }
 
         public static List<Job> Jobs()
