@@ -129,9 +129,8 @@ namespace BLL.Workers
                         string _UserName = ConfigurationManager.AppSettings.Get("EmailUserName");
                         string _Password = ConfigurationManager.AppSettings.Get("EmailPassword");
                         MySmtpClient.Credentials = new System.Net.NetworkCredential(_UserName, _Password);
-                        // SSL is applied only inside the authentication branch in this overload.
-                        MySmtpClient.EnableSsl = _EnableSSL;
                     }
+                    MySmtpClient.EnableSsl = _EnableSSL;
 
                     MySmtpClient.Send(MyMailMessage);
                 }

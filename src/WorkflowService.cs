@@ -466,9 +466,8 @@ namespace BLL.Workers {
 
                     System.Net.NetworkCredential nt = new System.Net.NetworkCredential(username, pwd);
                     Mclient.Credentials = nt;
-                    // SSL is applied only when authentication is required.
-                    Mclient.EnableSsl = enableSSL;
                 }
+                Mclient.EnableSsl = enableSSL;
                 Mclient.Send(mail);
 
             }
