@@ -298,10 +298,8 @@ namespace BLL.Workers
                         
                         if (!string.IsNullOrEmpty(tmpDesign.FailureNotifyEmailAddress))
                         {
-                            // Recipient list may use commas or semicolons. Empty entries from a
-                            // trailing separator make the MailAddress constructor throw inside
-                            // SendNotification, where it is logged.
-                            string[] tmpToAddresses = tmpDesign.FailureNotifyEmailAddress.Split(new char[] { ',', ';' });
+                            // Recipient list may use commas or semicolons; empty entries are dropped.
+                            string[] tmpToAddresses = tmpDesign.FailureNotifyEmailAddress.Split(new char[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
                             string tmpSubj = string.Format("Error in workflow [{0}]", tmpDesign.WorkflowName);
                             string tmpBody = string.Format("<b>{0}</b><br/><hr>{1}", tmpComponent.ComponentName,error);
                             SendNotification(_SMTPServerName, _EnableSSL, _RequireAuthentication, _UserName, _Password, _FromEmailAddress, tmpToAddresses, null, tmpSubj, tmpBody);

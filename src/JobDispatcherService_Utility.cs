@@ -100,7 +100,7 @@ namespace BLL.Workers
                 if (ExistInConfigFile("SendToEmailAddress")) tmpToAddress = ConfigurationManager.AppSettings.Get("SendToEmailAddress");
                 if (!string.IsNullOrEmpty(tmpToAddress))
                 {
-                    string[] tmpToAddresses = tmpToAddress.Split(new char[] { ';', ',' });
+                    string[] tmpToAddresses = tmpToAddress.Split(new char[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries);
                     // Unlike the constructor, a missing setting here makes bool.Parse throw on
                     // null, which is caught and logged below.
                     bool _RequireAuthentication = bool.Parse(ConfigurationManager.AppSettings.Get("RequireAuthentication"));
@@ -110,7 +110,7 @@ namespace BLL.Workers
                     MailMessage MyMailMessage = new MailMessage();
                     // Sender address is built from the Windows domain name with ".com" appended.
                     MyMailMessage.From = new MailAddress("WorkflowService@" + Environment.UserDomainName + ".com");
-                    MyMailMessage.Subject = "<b>" + subj + "</b>";
+                    MyMailMessage.Subject = subj;
                     foreach (string tmpAddress in tmpToAddresses)
                         MyMailMessage.To.Add(new MailAddress(tmpAddress));
                     StringBuilder sb = new StringBuilder();

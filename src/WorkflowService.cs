@@ -434,7 +434,7 @@ namespace BLL.Workers {
             try {
 
                 string to = System.Configuration.ConfigurationManager.AppSettings.Get("SendToEmailAddress");
-                string[] recipients = to.Split(new char[] { ';', ',' });
+                string[] recipients = to.Split(new char[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries);
 
                 // bool.Parse throws when RequireAuthentication or EnableSSL is missing; this is
                 // caught by the handler below.
@@ -443,7 +443,7 @@ namespace BLL.Workers {
                 string mailServer = System.Configuration.ConfigurationManager.AppSettings.Get("SmtpServer");
                 System.Net.Mail.MailMessage mail = new System.Net.Mail.MailMessage();
                 mail.From = new System.Net.Mail.MailAddress("WorkflowService@" + System.Environment.UserDomainName + ".com");
-                mail.Subject = "<b>" + subj + "</b>";
+                mail.Subject = subj;
 
                 foreach (string recipient in recipients)
                     mail.To.Add(new System.Net.Mail.MailAddress(recipient));
