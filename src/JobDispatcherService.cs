@@ -46,7 +46,7 @@ namespace BLL.Workers
         private readonly bool _EnableSSL;
 
         private readonly string EVENT_NAME = "JOB DISPATCHER";
-        private readonly string EVENT_SORUCE = "DispatcherService";
+        private readonly string EVENT_SOURCE = "DispatcherService";
         private EventLog _Log;
 
         private System.Timers.Timer _RetrievalTimer;
@@ -68,7 +68,7 @@ namespace BLL.Workers
             _SyncObj = new Mutex(false, "JobQueue");
 
             if (ExistInConfigFile("EventLogSource"))
-                EVENT_SORUCE = ConfigurationManager.AppSettings.Get("EventLogSource");
+                EVENT_SOURCE = ConfigurationManager.AppSettings.Get("EventLogSource");
             if (ExistInConfigFile("EventLogName"))
                 EVENT_NAME = ConfigurationManager.AppSettings.Get("EventLogName");
             // int.Parse throws on a value that is not a number, so a bad setting stops
@@ -102,11 +102,11 @@ namespace BLL.Workers
         {
             // Creating an event source needs administrative rights, so the first run on a machine
             // fails without them.
-            if (!EventLog.SourceExists(EVENT_SORUCE))
+            if (!EventLog.SourceExists(EVENT_SOURCE))
             {
-                System.Diagnostics.EventLog.CreateEventSource(EVENT_SORUCE, EVENT_NAME);
+                System.Diagnostics.EventLog.CreateEventSource(EVENT_SOURCE, EVENT_NAME);
             }
-            _Log = new EventLog(EVENT_NAME, ".", EVENT_SORUCE);
+            _Log = new EventLog(EVENT_NAME, ".", EVENT_SOURCE);
             // Caps the log at 4096 KB. Once full, entries older than 7 days are overwritten.
             _Log.MaximumKilobytes = 4096;
             _Log.ModifyOverflowPolicy(OverflowAction.OverwriteAsNeeded, 7);
