@@ -103,9 +103,9 @@ namespace BLL.Workers
                     string[] tmpToAddresses = tmpToAddress.Split(new char[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries);
                     // Unlike the constructor, a missing setting here makes bool.Parse throw on
                     // null, which is caught and logged below.
-                    bool _RequireAuthentication = bool.Parse(ConfigurationManager.AppSettings.Get("RequireAuthentication"));
-                    bool _EnableSSL = bool.Parse(ConfigurationManager.AppSettings.Get("EnableSSL"));
-                    string _SMTPServerName = ConfigurationManager.AppSettings.Get("SmtpServer");
+                    bool tmpRequireAuthentication = bool.Parse(ConfigurationManager.AppSettings.Get("RequireAuthentication"));
+                    bool tmpEnableSSL = bool.Parse(ConfigurationManager.AppSettings.Get("EnableSSL"));
+                    string tmpSMTPServerName = ConfigurationManager.AppSettings.Get("SmtpServer");
 
                     MailMessage MyMailMessage = new MailMessage();
                     // Sender address is built from the Windows domain name with ".com" appended.
@@ -121,16 +121,16 @@ namespace BLL.Workers
                     MyMailMessage.IsBodyHtml = true;
                     MyMailMessage.Priority = MailPriority.High;
 
-                    SmtpClient MySmtpClient = new SmtpClient(_SMTPServerName);
+                    SmtpClient MySmtpClient = new SmtpClient(tmpSMTPServerName);
 
                     //if Server requires authentication, otherwise omit these lines
-                    if (_RequireAuthentication)
+                    if (tmpRequireAuthentication)
                     {
-                        string _UserName = ConfigurationManager.AppSettings.Get("EmailUserName");
-                        string _Password = ConfigurationManager.AppSettings.Get("EmailPassword");
-                        MySmtpClient.Credentials = new System.Net.NetworkCredential(_UserName, _Password);
+                        string tmpUserName = ConfigurationManager.AppSettings.Get("EmailUserName");
+                        string tmpPassword = ConfigurationManager.AppSettings.Get("EmailPassword");
+                        MySmtpClient.Credentials = new System.Net.NetworkCredential(tmpUserName, tmpPassword);
                     }
-                    MySmtpClient.EnableSsl = _EnableSSL;
+                    MySmtpClient.EnableSsl = tmpEnableSSL;
 
                     MySmtpClient.Send(MyMailMessage);
                 }
