@@ -227,10 +227,9 @@ namespace BLL.Workers {
                                         // Next run time is this dispatch time plus Span. For
                                         // example, 10:00 with a 15 minute span gives 10:15.
                                         DateTime now = DateTime.Now;
-                                        ((WorkflowTriggerInstructionBase)trigger.Instruction).LastRunTime = now;
+                                        instruction.LastRunTime = now;
                                         // calculate the next run time -- for duration or timed based triggers
-                                        TimeSpan nextrun = ((WorkflowTriggerInstructionBase)trigger.Instruction).Span;
-                                        ((WorkflowTriggerInstructionBase)trigger.Instruction).NextRunTime = now.Add(nextrun);
+                                        instruction.NextRunTime = now.Add(instruction.Span);
 
                                         // The updated run times are persisted through the trigger
                                         // so the next pass sees them.
