@@ -121,8 +121,7 @@ namespace BLL.Workers
             _Components = new Dictionary<string, Type>();
             _Workers = new Dictionary<string, IWorker>();
 
-            string tmpStr = typeof(WorkflowComponentBase).Assembly.Location;
-            DirectoryInfo tmpdir = new DirectoryInfo(Path.GetDirectoryName(tmpStr));
+            DirectoryInfo tmpdir = new DirectoryInfo(Path.GetDirectoryName(typeof(WorkflowComponentBase).Assembly.Location));
             // Walks up from the folder holding the component base assembly until it reaches a
             // folder named "assembly", compared case-insensitively. If none is found, nothing is
             // registered.

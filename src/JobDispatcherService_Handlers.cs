@@ -285,8 +285,7 @@ namespace BLL.Workers
                             _JobWorkMaps.Remove(tmpRemainingJob);
                             foreach (Guid tmpGuid in new List<Guid>(_ComponentJobMaps.Keys))
                             {
-                                Guid tmpGuid2 = _ComponentJobMaps[tmpGuid];
-                                if (tmpGuid2 == tmpRemainingJob)
+                                if (_ComponentJobMaps[tmpGuid] == tmpRemainingJob)
                                 {
                                     _ComponentJobMaps.Remove(tmpGuid);
                                 }
@@ -346,8 +345,7 @@ namespace BLL.Workers
                             _JobWorkMaps.Remove(tmpRemainingJob);
                             foreach (Guid tmpGuid in new List<Guid>(_ComponentJobMaps.Keys))
                             {
-                                Guid tmpGuid2 = _ComponentJobMaps[tmpGuid];
-                                if (tmpGuid2 == tmpRemainingJob)
+                                if (_ComponentJobMaps[tmpGuid] == tmpRemainingJob)
                                 {
                                     _ComponentJobMaps.Remove(tmpGuid);
                                 }
@@ -379,8 +377,7 @@ namespace BLL.Workers
             _JobWorkMaps.Remove(ticketID);
             foreach (Guid tmpGuid in new List<Guid>(_ComponentJobMaps.Keys))
             {
-                Guid tmpGuid2 = _ComponentJobMaps[tmpGuid];
-                if (tmpGuid2 == ticketID)
+                if (_ComponentJobMaps[tmpGuid] == ticketID)
                 {
                     _ComponentJobMaps.Remove(tmpGuid);
                 }

@@ -152,8 +152,7 @@ namespace BLL.Workers {
             lock (_AllWorkflowDesigns) {
                 try {
 
-                    List<WorkflowDesign> allWorkflows;
-                    allWorkflows = WorkflowManager.GetAllWorkflows();
+                    List<WorkflowDesign> allWorkflows = WorkflowManager.GetAllWorkflows();
 
                     if (_AllWorkflowDesigns == null)
                         _AllWorkflowDesigns = new Dictionary<Guid, WorkflowDesign>();
@@ -371,8 +370,7 @@ namespace BLL.Workers {
                     if (wfDesign.DataPipeConverters.ContainsKey(trigger.ComponentID) &&
                     wfDesign.DataPipeConverters[trigger.ComponentID].ContainsKey(componentid)) {
                         List<CodeFieldMapper> mappings = wfDesign.DataPipeConverters[trigger.ComponentID][componentid];
-                        Job j = jobs[componentid];
-                        InstructionBase inst = instructions[j];
+                        InstructionBase inst = instructions[jobs[componentid]];
                         WorkflowManager.UpdateJobInstruction(ref inst, triggerOutput, mappings.ToArray());
                         WorkflowManager.SaveJobInstruction(inst);
                     }
@@ -403,9 +401,8 @@ namespace BLL.Workers {
         /// in the underlying storage
         /// </summary>
         private Run CreateRunFromWorkflow(WorkflowDesign wfDesign) {
-            Run run;
             // Variables are taken from the design itself.
-            run = new Run() {
+            Run run = new Run() {
                 FinishTime = null,
                 RunID = Guid.NewGuid(),
                 SubmitTime = DateTime.Now,
@@ -463,8 +460,7 @@ namespace BLL.Workers {
                     string username = System.Configuration.ConfigurationManager.AppSettings.Get("EmailUserName");
                     string pwd = System.Configuration.ConfigurationManager.AppSettings.Get("EmailPassword");
 
-                    System.Net.NetworkCredential nt = new System.Net.NetworkCredential(username, pwd);
-                    Mclient.Credentials = nt;
+                    Mclient.Credentials = new System.Net.NetworkCredential(username, pwd);
                 }
                 Mclient.EnableSsl = enableSSL;
                 Mclient.Send(mail);
